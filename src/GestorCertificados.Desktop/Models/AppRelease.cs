@@ -1,0 +1,3 @@
+namespace GestorCertificados.Models;
+
+public sealed record AppRelease(string Version, Uri DownloadUrl, string Sha256);

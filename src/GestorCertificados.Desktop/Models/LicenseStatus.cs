@@ -1,0 +1,3 @@
+namespace GestorCertificados.Models;
+
+public sealed record LicenseStatus(bool Active, DateTimeOffset? ValidUntil, string? Reason);
