@@ -11,7 +11,8 @@ public sealed class UpdateTests
     {
         var releases = Directory.CreateTempSubdirectory("gestor-releases-").FullName;
         File.WriteAllBytes(Path.Combine(releases, "GestorCertificados-0.9.0.exe"), [1]);
-        File.WriteAllBytes(Path.Combine(releases, "GestorCertificados-1.0.0.exe"), [2]);
+        var ownVersion = typeof(AppUpdateService).Assembly.GetName().Version;
+        File.WriteAllBytes(Path.Combine(releases, $"GestorCertificados-{ownVersion}.exe"), [2]);
         await using var service = CreateService("--ReleasesFolder", releases);
         await service.StartAsync(TestContext.Current.CancellationToken);
         UseNewHome(UrlOf(service));
