@@ -14,7 +14,7 @@ public static class LicenseServiceApp
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var issuersFile = app.Configuration["IssuersFile"] ?? Path.Combine(AppContext.BaseDirectory, "issuers.txt");
-        var releasesFolder = app.Configuration["ReleasesFolder"];
+        var releasesFolder = app.Configuration["ReleasesFolder"] is { } folder ? Path.GetFullPath(folder) : null;
 
         app.MapPost("/licenses/activate", () => new { active = false, reason = RefusalReason });
         app.MapPost("/licenses/validate", () => new { active = false, reason = RefusalReason });
@@ -24,7 +24,7 @@ public static class LicenseServiceApp
 
         app.MapGet("/releases/latest", (HttpRequest request) =>
         {
-            var latest = FindReleases(releasesFolder).MaxBy(release => release.Version);
+            var latest = FindReleases(releasesFolder).OrderByDescending(release => release.Version).FirstOrDefault();
             if (latest.Path is null)
             {
                 return Results.NotFound();

@@ -10,14 +10,15 @@ public sealed class UpdateTests
     public async Task NewerRelease_IsFoundDownloadedAndVerified_OwnVersionIsNot()
     {
         var releases = Directory.CreateTempSubdirectory("gestor-releases-").FullName;
-        File.WriteAllBytes(Path.Combine(releases, "GestorCertificados-0.9.0.exe"), [1]);
-        var ownVersion = typeof(AppUpdateService).Assembly.GetName().Version;
-        File.WriteAllBytes(Path.Combine(releases, $"GestorCertificados-{ownVersion}.exe"), [2]);
         await using var service = CreateService("--ReleasesFolder", releases);
         await service.StartAsync(TestContext.Current.CancellationToken);
         UseNewHome(UrlOf(service));
         var updates = new AppUpdateService(new LicenseApiClient());
+        Assert.Null(await updates.CheckAsync());
 
+        File.WriteAllBytes(Path.Combine(releases, "GestorCertificados-0.9.0.exe"), [1]);
+        var ownVersion = typeof(AppUpdateService).Assembly.GetName().Version;
+        File.WriteAllBytes(Path.Combine(releases, $"GestorCertificados-{ownVersion}.exe"), [2]);
         Assert.Null(await updates.CheckAsync());
 
         var installer = RandomNumberGenerator.GetBytes(4096);
