@@ -124,6 +124,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        var activated = false;
         await RunBusyAsync(async () =>
         {
             SetActivationStatus("Comprobando la licencia...");
@@ -139,9 +140,14 @@ public sealed partial class MainWindow : Window
             _settings.LicenseValidUntil = status.ValidUntil;
             await _settingsStore.SaveAsync(_settings);
             ShowMainPanel();
+            activated = true;
+        });
+
+        if (activated)
+        {
             await RefreshCertificatesAsync();
             await CheckForUpdatesAsync();
-        });
+        }
     }
 
     private async Task CheckForUpdatesAsync()
