@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Runtime.Versioning;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using GestorCertificados.Models;
@@ -54,7 +55,7 @@ public sealed class WindowsCertificatePlatformService : ICertificatePlatformServ
     private static CertificateIdentity ToIdentity(X509Certificate2 certificate)
     {
         return new CertificateIdentity(
-            certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256).ToLowerInvariant(),
+            certificate.GetCertHashString(HashAlgorithmName.SHA256).ToLowerInvariant(),
             DistinguishedNameParser.ToPrincipal(certificate.SubjectName),
             DistinguishedNameParser.ToPrincipal(certificate.IssuerName),
             certificate.NotAfter.ToUniversalTime());

@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Net.Http;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using GestorCertificados.Models;
 using GestorCertificados.Services;
@@ -182,7 +184,7 @@ public sealed partial class MainWindow : Window
             var installer = await _appUpdateService.DownloadAsync(_availableRelease);
             SetMainStatus("Abriendo el instalador verificado...");
             AppUpdateService.LaunchInstaller(installer);
-            if (Avalonia.Application.Current?.ApplicationLifetime is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lifetime)
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
             {
                 lifetime.Shutdown();
             }
