@@ -68,8 +68,8 @@ public sealed class WindowsCertificatePlatformService : ICertificatePlatformServ
                         ?? throw new InvalidOperationException(
                             "No se pudo abrir la política de Chrome para el usuario actual.");
 
-        string? siteSpecificValueName = null;
-        var obsoleteSiteSpecificValues = new List<string>();
+        string? wildcardValueName = null;
+        var obsoleteWildcardValues = new List<string>();
 
         foreach (var valueName in key.GetValueNames())
         {
@@ -83,20 +83,20 @@ public sealed class WindowsCertificatePlatformService : ICertificatePlatformServ
                 continue;
             }
 
-            if (siteSpecificValueName is null)
+            if (wildcardValueName is null)
             {
-                siteSpecificValueName = valueName;
+                wildcardValueName = valueName;
             }
             else
             {
-                obsoleteSiteSpecificValues.Add(valueName);
+                obsoleteWildcardValues.Add(valueName);
             }
         }
 
-        siteSpecificValueName ??= NextValueName(key.GetValueNames());
-        key.SetValue(siteSpecificValueName, rule, RegistryValueKind.String);
+        wildcardValueName ??= NextValueName(key.GetValueNames());
+        key.SetValue(wildcardValueName, rule, RegistryValueKind.String);
 
-        foreach (var valueName in obsoleteSiteSpecificValues)
+        foreach (var valueName in obsoleteWildcardValues)
         {
             key.DeleteValue(valueName, throwOnMissingValue: false);
         }
